@@ -1,0 +1,70 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Web.Script.Serialization;
+using WindowsMediaOcrLibary;
+using Xunit;
+
+public class WindowsOcrBridgeTests {
+	static readonly string[] Lines = { "Hello World", "Café au lait" };
+	static readonly byte[] Png = Draw();
+
+	static byte[] Draw() {
+		using (var bitmap = new Bitmap(800, 200))
+		using (var graphics = Graphics.FromImage(bitmap))
+		using (var font = new Font("DejaVu Sans", 32))
+		using (var stream = new MemoryStream()) {
+			graphics.Clear(Color.White);
+			for (int i = 0; i < Lines.Length; i++) { graphics.DrawString(Lines[i], font, Brushes.Black, 20, 20 + i * 80); }
+			bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+			return stream.ToArray();
+		}
+	}
+
+	// The bytes in unmanaged memory, as the native host hands them in.
+	static IntPtr Unmanaged(byte[] bs) {
+		var r = Marshal.AllocHGlobal(bs.Length);
+		Marshal.Copy(bs, 0, r, bs.Length);
+		return r;
+	}
+
+	[Fact]
+	public void ListsInstalledLanguages() {
+		var table = WindowsOcrBridge.getAvailableRecognizerLanguageTags(out var length);
+		var tags = Enumerable.Range(0, length).Select(i => Marshal.PtrToStringUni(Marshal.ReadIntPtr(table, i * IntPtr.Size))).ToList();
+		Assert.Contains("en", tags);
+		Assert.Contains("de", tags);
+	}
+
+	[Fact]
+	public void ReadsText() {
+		var text = WindowsOcrBridge.getOcrText("en", Unmanaged(Png), Png.Length);
+		var expected = string.Join("\n", Lines);
+		var bs = new byte[Encoding.UTF8.GetByteCount(expected)];
+		Marshal.Copy(text, bs, 0, bs.Length);
+		Assert.Equal(expected, Encoding.UTF8.GetString(bs));
+	}
+
+	[Fact]
+	public void ReadsLinesAsJson() {
+		var json = WindowsOcrBridge.getOcrLinesAsJson("en", Unmanaged(Png), Png.Length);
+		var lines = new JavaScriptSerializer().Deserialize<string[]>(json);
+		Assert.Equal(Lines.Length, lines.Length);
+		Assert.Equal(Lines[0], lines[0]);
+	}
+
+	[Fact]
+	public void LanguageNotInstalledGivesNoResult() {
+		Assert.Equal(IntPtr.Zero, WindowsOcrBridge.getOcrText("fr-FR", Unmanaged(Png), Png.Length));
+		Assert.Null(WindowsOcrBridge.getOcrLinesAsJson("fr-FR", Unmanaged(Png), Png.Length));
+	}
+
+	[Fact]
+	public void BytesThatAreNoImageThrow() {
+		var bs = Encoding.ASCII.GetBytes("no image");
+		Assert.Throws<AggregateException>(() => WindowsOcrBridge.getOcrText("en", Unmanaged(bs), bs.Length));
+	}
+}
