@@ -67,11 +67,11 @@ namespace WindowsMediaOcrLibary
 			// Blocks on the async decode with .Result; a decode failure surfaces as an
 			// AggregateException thrown to the caller rather than a zero return.
 			var   text  = getOcrText(ocrEngine, ConvertToSoftwareBitmap(bs).Result);
-			// The buffer holds the UTF-8 bytes with no terminating zero and no length is returned,
-			// so the caller cannot find where the text ends from this call alone.
+			// The buffer holds the UTF-8 bytes and a terminating zero.
 			var rBytes  = System.Text.Encoding.UTF8.GetBytes(text);
-			var rIntPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(rBytes.Length);
+			var rIntPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(rBytes.Length + 1);
 			System.Runtime.InteropServices.Marshal.Copy(rBytes, 0, rIntPtr, rBytes.Length);
+			System.Runtime.InteropServices.Marshal.WriteByte(rIntPtr, rBytes.Length, 0);
 			return rIntPtr;
 		}
 

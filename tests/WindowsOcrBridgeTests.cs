@@ -42,10 +42,9 @@ public class WindowsOcrBridgeTests {
 	[Fact]
 	public void ReadsText() {
 		var text = WindowsOcrBridge.getOcrText("en", Unmanaged(Png), Png.Length);
-		var expected = string.Join("\n", Lines);
-		var bs = new byte[Encoding.UTF8.GetByteCount(expected)];
-		Marshal.Copy(text, bs, 0, bs.Length);
-		Assert.Equal(expected, Encoding.UTF8.GetString(bs));
+		var utf8 = new System.Collections.Generic.List<byte>();
+		for (byte b; (b = Marshal.ReadByte(text, utf8.Count)) != 0; ) { utf8.Add(b); }
+		Assert.Equal(string.Join("\n", Lines), Encoding.UTF8.GetString(utf8.ToArray()));
 	}
 
 	[Fact]
