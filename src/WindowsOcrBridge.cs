@@ -91,12 +91,10 @@ namespace WindowsMediaOcrLibary
 			}
 			else {
 
-				// Each line is escaped before serialization, so the serializer sees only ASCII
-				// plus backslashes and will escape those backslashes again.
-				return
+				// The characters beyond ASCII are escaped in the serialized JSON, so it holds ASCII alone.
+				return EncodeNonAsciiCharacters(
 					new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(
-						getOcrLines(ocrEngine, ConvertToSoftwareBitmap(bs).Result)
-							.Select(x => EncodeNonAsciiCharacters(x)).ToList());
+						getOcrLines(ocrEngine, ConvertToSoftwareBitmap(bs).Result)));
 			}
 		}
 

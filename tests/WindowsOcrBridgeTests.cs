@@ -50,9 +50,8 @@ public class WindowsOcrBridgeTests {
 	[Fact]
 	public void ReadsLinesAsJson() {
 		var json = WindowsOcrBridge.getOcrLinesAsJson("en", Unmanaged(Png), Png.Length);
-		var lines = new JavaScriptSerializer().Deserialize<string[]>(json);
-		Assert.Equal(Lines.Length, lines.Length);
-		Assert.Equal(Lines[0], lines[0]);
+		Assert.True(json.All(c => c < 128), json);
+		Assert.Equal(Lines, new JavaScriptSerializer().Deserialize<string[]>(json));
 	}
 
 	[Fact]
