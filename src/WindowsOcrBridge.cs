@@ -138,8 +138,7 @@ namespace WindowsMediaOcrLibary
 			try
 			{
 				
-				// An invalid tag makes the Language constructor throw; the empty finally does not
-				// catch it, so only an unsupported valid tag returns false.
+				// An invalid tag makes the Language constructor throw; the catch returns false for it.
 				var ocrLanguage = new Language(languageTag);
 				engine = OcrEngine.TryCreateFromLanguage(ocrLanguage);
 				if (engine == null)
@@ -150,9 +149,9 @@ namespace WindowsMediaOcrLibary
 				
 				return true;
 			}
-			finally
+			catch (ArgumentException)
 			{
-
+				return false;
 			}
 		}
 

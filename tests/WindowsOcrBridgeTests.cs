@@ -54,10 +54,12 @@ public class WindowsOcrBridgeTests {
 		Assert.Equal(Lines, new JavaScriptSerializer().Deserialize<string[]>(json));
 	}
 
-	[Fact]
-	public void LanguageNotInstalledGivesNoResult() {
-		Assert.Equal(IntPtr.Zero, WindowsOcrBridge.getOcrText("fr-FR", Unmanaged(Png), Png.Length));
-		Assert.Null(WindowsOcrBridge.getOcrLinesAsJson("fr-FR", Unmanaged(Png), Png.Length));
+	[Theory]
+	[InlineData("fr-FR")]  // well-formed, not installed
+	[InlineData("en_US!")] // ill-formed
+	public void UnusableLanguageGivesNoResult(string tag) {
+		Assert.Equal(IntPtr.Zero, WindowsOcrBridge.getOcrText(tag, Unmanaged(Png), Png.Length));
+		Assert.Null(WindowsOcrBridge.getOcrLinesAsJson(tag, Unmanaged(Png), Png.Length));
 	}
 
 	[Fact]
