@@ -74,7 +74,7 @@ namespace Windows.Media.Ocr
 			get {
 				var codes = InstalledCodes();
 				return CultureInfo.GetCultures(CultureTypes.NeutralCultures)
-					.Where(c => c.Name != "" && codes.Contains(c.ThreeLetterISOLanguageName))
+					.Where(c => codes.Contains(c.ThreeLetterISOLanguageName))
 					.Select(c => new Language(c.Name)).ToList();
 			}
 		}
