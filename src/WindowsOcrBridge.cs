@@ -38,15 +38,15 @@ namespace WindowsMediaOcrLibary
 			// With no languages this still returns AllocHGlobal(0), a pointer the caller must
 			// free, and length is 0.
 			array = array ?? new string[0];
-			IntPtr[] Rf = new IntPtr[array.Length];
+			IntPtr[] stringPointers = new IntPtr[array.Length];
 			for (int i = 0; i < array.Length; i++)
 			{
-				Rf[i] = Marshal.StringToHGlobalUni(array[i]);
+				stringPointers[i] = Marshal.StringToHGlobalUni(array[i]);
 			}
 			// Caller owns the pointer table and every string in it; each entry is a separate
 			// UTF-16 HGlobal block, so all length+1 blocks must be freed with FreeHGlobal.
 			IntPtr r = Marshal.AllocHGlobal(IntPtr.Size * array.Length);
-			Marshal.Copy(Rf, 0, r, array.Length);
+			Marshal.Copy(stringPointers, 0, r, array.Length);
 			return r;
 		}
 
