@@ -121,6 +121,7 @@ namespace WindowsMediaOcrLibary
 		private static string getOcrText(OcrEngine ocrEngine, SoftwareBitmap bitmap) {
 			var t = ocrEngine.RecognizeAsync(bitmap).AsTask();
 			t.Wait();
+			bitmap.Dispose();
 			return t.Result.Text;
 		}
 
@@ -128,6 +129,7 @@ namespace WindowsMediaOcrLibary
 		{
 			var t = ocrEngine.RecognizeAsync(bitmap).AsTask();
 			t.Wait();
+			bitmap.Dispose();
 			// A null line yields a null entry, which serializes as JSON null in getOcrLinesAsJson.
 			return t.Result.Lines.Select(x => x?.Text).ToList();
 		}

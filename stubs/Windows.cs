@@ -31,8 +31,9 @@ namespace Windows.Storage.Streams
 
 namespace Windows.Graphics.Imaging
 {
-	public class SoftwareBitmap {
+	public class SoftwareBitmap : IDisposable {
 		internal Bitmap Bitmap;
+		public void Dispose() { Bitmap.Dispose(); }
 	}
 
 	public class BitmapDecoder {
